@@ -1,0 +1,1 @@
+namespace _quateVel { public partial class Form1 { } }
