@@ -3,7 +3,8 @@ using System.Drawing.Drawing2D;
 using Forms  = System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.IO;
-using static _quateVel.StyleLoader;
+using System.Linq;
+using System.Text;
 
 using System.Net.Sockets;
 using System.Threading;
@@ -15,8 +16,6 @@ namespace _quateVel
 {
     public partial class Form1 : Forms.Form
     {
-        private static readonly object previewExportLock = new object();
-
         /// <summary>导出当前实际演示的某一页为 PNG。</summary>
         public string ExportPresenterSlide(int page, out string error)
         {
@@ -168,6 +167,44 @@ namespace _quateVel
                 if (!((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f') || (c >= 'A' && c <= 'F'))) return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// 16 lower-case hex characters from a hash of the document's full name, its page count and
+        /// the file's last write time, so a changed document gets a new preview folder.
+        /// </summary>
+        private string BuildPreviewSessionId(object presentation, int total)
+        {
+            string fullName = "";
+            try { fullName = (string)((dynamic)presentation).FullName ?? ""; } catch { }
+            long written = 0;
+            try { if (File.Exists(fullName)) written = File.GetLastWriteTimeUtc(fullName).Ticks; } catch { }
+            using (SHA256 sha = SHA256.Create())
+            {
+                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(fullName + "|" + total + "|" + written));
+                return BitConverter.ToString(hash, 0, 8).Replace("-", "").ToLowerInvariant();
+            }
+        }
+
+        // 预览目录最多保留的会话数
+        private const int PreviewCacheSessions = 5;
+
+        /// <summary>标记 sessionDir 刚被使用，并删除 root 下最久未用、超出保留数的会话目录。</summary>
+        private static void TouchPreviewCache(string root, string sessionDir)
+        {
+            try
+            {
+                Directory.SetLastWriteTimeUtc(sessionDir, DateTime.UtcNow);
+                var stale = new DirectoryInfo(root).GetDirectories()
+                    .Where(d => IsPreviewSessionId(d.Name))
+                    .OrderByDescending(d => d.LastWriteTimeUtc)
+                    .Skip(PreviewCacheSessions);
+                foreach (DirectoryInfo dir in stale)
+                {
+                    try { dir.Delete(true); } catch { }
+                }
+            }
+            catch { }
         }
 
         private static double GetSlideRatio(object presentation)

@@ -83,6 +83,16 @@ namespace _quateVel
             isCountingDown = false;
         }
 
+        /// <summary>把总时长（分钟）写入注册表，再按它重置剩余时间。</summary>
+        public void SetTotalTimeMinutes(int minutes)
+        {
+            RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\\\quateVel");
+            key.SetValue("TotalTime", minutes);
+            key.SetValue("TimeUnit", 0);
+            key.Close();
+            ResetTimeFromRegistry();
+        }
+
         private void TopCenterMenuItem_Click(object sender, EventArgs e)
         {
             MoveToTopCenter();
@@ -406,6 +416,13 @@ namespace _quateVel
         }
 
         // ==================== 全屏检测 ====================
+
+        // 进程名与 Process.ProcessName 一致（不带 .exe）
+        static readonly string[] SlideReadableProcs = { "powerpnt", "wpp", "wps" };
+        static readonly string[] OtherPlaybackProcs = { "soffice", "soffice.bin" };
+        static readonly string[] MediaPlayerProcs = { "wmplayer", "vlc", "PotPlayerMini64", "PotPlayerMini", "mpc-hc64", "mpc-hc" };
+        static readonly string[] PdfViewerProcs = { "AcroRd32", "Acrobat", "FoxitPDFReader", "FoxitReader", "SumatraPDF" };
+        static readonly string[] presentationExtensions = { ".ppt", ".pptx", ".pps", ".ppsx", ".pot", ".potx", ".dps", ".dpt", ".odp" };
 
         /// <summary>轮询前台全屏窗口：自动开始/停止计时，并读取放映页数。</summary>
         private void PptTimer_Tick(object sender, EventArgs e)

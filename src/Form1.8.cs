@@ -17,9 +17,22 @@ namespace _quateVel
         static readonly string RegKeyPresenterMode = "PresenterMode";
         static readonly string RegKeyPodiumMode = "PodiumMode";
 
-        public enum FullscreenKind { None, SlideShow, FullscreenWindow }
+        public enum FullscreenKind { None, SlideShow, Playing }
 
-        delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+        public class PresentationAppInfo
+        {
+            public int ProcessId;
+            public string Kind;
+            public string Name;
+            public string Title;
+        }
+
+        public class PreviewProgress
+        {
+            public int Total;
+            public int Current;
+            public string Session;
+        }
 
         /// <summary>找 PowerPoint/WPS 放映窗口：优先 screenClass，回退任意可见放映窗。</summary>
         static IntPtr FindSlideShowWindow()
@@ -279,6 +292,48 @@ namespace _quateVel
                     return false;
             }
             return true;
+        }
+
+        /// <summary>前台窗口的进程与标题，放映时附页数；没有前台窗口时为空。</summary>
+        public string GetForegroundAppInfo()
+        {
+            IntPtr hwnd = GetForegroundWindow();
+            if (hwnd == IntPtr.Zero) return "";
+            uint pid;
+            GetWindowThreadProcessId(hwnd, out pid);
+            string processName = "";
+            try
+            {
+                using (Process p = Process.GetProcessById((int)pid))
+                    processName = p.ProcessName;
+            }
+            catch { }
+            var title = new StringBuilder(512);
+            GetWindowText(hwnd, title, title.Capacity);
+            string info = processName + " - " + title;
+            string slideInfo = lastSlideInfo;
+            return string.IsNullOrEmpty(slideInfo) ? info : info + "  页数：" + slideInfo;
+        }
+
+        /// <summary>退出正在运行的演示程序：优先 PowerPoint，其次 WPS 演示的两个 ProgID。</summary>
+        public void CloseSlideShowApp()
+        {
+            foreach (string progId in new[] { "PowerPoint.Application", "KWPP.Application", "WPP.Application" })
+            {
+                object app = null;
+                try
+                {
+                    app = Marshal.GetActiveObject(progId);
+                    if (app == null) continue;
+                    ((dynamic)app).Quit();
+                    return;
+                }
+                catch { }
+                finally
+                {
+                    ReleaseComObject(app);
+                }
+            }
         }
 
         public bool IsSlideShowPresenting()

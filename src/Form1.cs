@@ -253,6 +253,22 @@ namespace _quateVel
         [DllImport("user32.dll")]
         static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
 
+        static readonly IntPtr HWND_TOPMOST = new IntPtr(-1);
+        const byte VK_MENU = 0x12;
+        static readonly Guid IID_IDispatch = new Guid("00020400-0000-0000-C000-000000000046");
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct RECT { public int Left, Top, Right, Bottom; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct POINT { public int X, Y; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct MONITORINFO { public int cbSize; public RECT rcMonitor; public RECT rcWork; public uint dwFlags; }
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
+
         /// <summary>
         /// Order matters: the port is read first so the URL reservation, the firewall rule and the
         /// web server all use the same value, and InitializeComponent must run before centerLabel,
@@ -768,7 +784,7 @@ namespace _quateVel
             // The saved location is restored before the registry configuration and switch states
             // are applied.
             LoadWindowLocation();
-            ApplyConfigFromRegistry(initial: true);
+            ApplyConfigFromRegistry(applyTime: true);
             LoadSwitchStates();
 
             opacityMenuItem = BuildQuickMenuItem("透明度", new[] { "100%", "80%", "60%", "40%" }, new[] { 250, 200, 150, 100 }, SetOpacity);
