@@ -216,10 +216,10 @@ namespace _quateVel
 
         private static TableLayoutPanel AddPage(TabControl tabs, string title)
         {
-            TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true, Padding = new Padding(8) };
+            TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 2, AutoSize = true, Padding = new Padding(8) };
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            TabPage page = new TabPage(title);
+            TabPage page = new TabPage(title) { AutoScroll = true };
             page.Controls.Add(table);
             tabs.TabPages.Add(page);
             return table;
