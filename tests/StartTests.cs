@@ -1,0 +1,29 @@
+using Xunit;
+
+namespace _quateVel.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartsAt1320AndAnswersStatus()
+        {
+            using (RunningApp app = RunningApp.Start())
+            {
+                Assert.Equal("13:20", app.Ui(() => app.Form.GetDisplayText()));
+                Assert.Contains("\"displayText\":\"13:20\"", app.Text("/status"));
+            }
+        }
+
+        [Fact]
+        public void StartsAgainAfterExit()
+        {
+            using (RunningApp app = RunningApp.Start())
+            {
+                app.Click("closeMenuItem");
+                Assert.True(app.Exited());
+            }
+            using (RunningApp app = RunningApp.Start())
+                Assert.Contains("\"seconds\":800", app.Text("/status"));
+        }
+    }
+}
