@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,8 +15,9 @@ using Xunit;
 namespace _quateVel.Tests
 {
     /// <summary>
-    /// The program started as Program.Main starts it, on an STA thread of its own, from a cleared
-    /// settings key with WebPort set to a free port.
+    /// The program started as Program.Main starts it, from a cleared settings key with WebPort set
+    /// to a free port. Every start runs on one STA thread: Mono's WinForms posts await
+    /// continuations to the first thread that ran a message loop.
     /// </summary>
     public sealed class RunningApp : IDisposable
     {
@@ -23,7 +25,15 @@ namespace _quateVel.Tests
         public Form1 Form { get; private set; }
         public int Port { get; private set; }
         public readonly CookieContainer Cookies = new CookieContainer();
-        private Thread thread;
+        private static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+        private static readonly Lazy<Thread> uiThread = new Lazy<Thread>(() =>
+        {
+            var thread = new Thread(() => { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return thread;
+        });
+        private readonly ManualResetEventSlim ended = new ManualResetEventSlim();
         private HttpClient http;
 
         public static RunningApp Start(IDictionary<string, object> settings = null, bool keepSettings = false)
@@ -37,12 +47,12 @@ namespace _quateVel.Tests
             }
             var app = new RunningApp { Port = port };
             app.http = new HttpClient(new HttpClientHandler { CookieContainer = app.Cookies }) { Timeout = TimeSpan.FromSeconds(20) };
-            app.thread = new Thread(Program.Main) { IsBackground = true };
-            app.thread.SetApartmentState(ApartmentState.STA);
-            app.thread.Start();
+            uiWork.Add(() => { try { Program.Main(); } finally { app.ended.Set(); } });
+            _ = uiThread.Value;
             Form1 form = WaitFor(() => Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.IsHandleCreated));
             app.Form = form;
-            WaitFor(() => app.Ui(() => form.Visible) ? form : null);
+            // Form1_Load runs once the window is shown; screenMenuItem is among the last things it sets.
+            WaitFor(() => app.Ui(() => form.Visible && Get(form, "screenMenuItem") != null) ? form : null);
             return app;
         }
 
@@ -92,7 +102,7 @@ namespace _quateVel.Tests
             Ui(() => { });
         }
 
-        public bool Exited(int seconds = 10) => thread.Join(TimeSpan.FromSeconds(seconds));
+        public bool Exited(int seconds = 10) => ended.Wait(TimeSpan.FromSeconds(seconds));
 
         // Private members of the program, reached the way the program itself reaches them.
         public static object Get(object target, string name)
@@ -163,10 +173,10 @@ namespace _quateVel.Tests
             http.Dispose();
             try
             {
-                if (thread.IsAlive && !Form.IsDisposed) Form.BeginInvoke((Action)(() => Application.Exit()));
+                if (!ended.IsSet && !Form.IsDisposed) Form.BeginInvoke((Action)(() => Application.Exit()));
             }
             catch (InvalidOperationException) { }
-            thread.Join(TimeSpan.FromSeconds(15));
+            Assert.True(Exited(15), "the program did not end");
         }
     }
 }
