@@ -202,9 +202,11 @@ namespace _quateVel.Tests
                 Rectangle area = app.Ui(() => Screen.FromControl(app.Form).WorkingArea);
                 int width = app.Ui(() => app.Form.Width);
                 app.Click("topCenterMenuItem");
+                app.Pump(200);
                 Assert.Equal(new Point((area.Width - width) / 2 + area.Left, area.Top + 50), app.Ui(() => app.Form.Location));
                 Assert.Equal((area.Width - width) / 2 + area.Left, RunningApp.Setting("Left"));
                 app.Click("topRightMenuItem");
+                app.Pump(200);
                 Assert.Equal(new Point(area.Right - width - 50, area.Top + 50), app.Ui(() => app.Form.Location));
                 Assert.Equal(area.Right - width - 50, RunningApp.Setting("Left"));
                 Assert.Equal(area.Top + 50, RunningApp.Setting("Top"));
@@ -252,6 +254,7 @@ namespace _quateVel.Tests
                 app.Ui(() => menu.Close());
                 app.Ui(() => app.Form.Location = new Point(300, 300));
                 app.Ui(() => item.PerformClick());
+                app.Pump(200);
                 Point moved = app.Ui(() => app.Form.Location);
                 Assert.Contains(screens, s => moved == new Point(s.WorkingArea.Left + 50, s.WorkingArea.Top + 50));
             }
@@ -280,6 +283,7 @@ namespace _quateVel.Tests
                     RunningApp.Call(app.Form, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 10, 10, 0));
                     RunningApp.Call(app.Form, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
                 });
+                app.Pump(200);
                 Assert.Equal(new Point(390, 290), app.Ui(() => app.Form.Location));
                 Assert.Equal(390, RunningApp.Setting("Left"));
                 Assert.Equal(290, RunningApp.Setting("Top"));
@@ -304,10 +308,13 @@ namespace _quateVel.Tests
             using (RunningApp app = RunningApp.Start())
             {
                 int right = app.Ui(() => Screen.AllScreens.Max(s => s.WorkingArea.Right));
-                app.Ui(() => app.Form.Location = new Point(right - 40, 100));
-                Assert.True((bool)app.Run("IsWindowOnScreen"));
-                app.Ui(() => app.Form.Location = new Point(right - 39, 100));
-                Assert.False((bool)app.Run("IsWindowOnScreen"));
+                Func<int, bool> onScreenAt = left => app.Ui(() =>
+                {
+                    app.Form.Location = new Point(left, 100);
+                    return (bool)RunningApp.Call(app.Form, "IsWindowOnScreen");
+                });
+                Assert.True(onScreenAt(right - 40));
+                Assert.False(onScreenAt(right - 39));
             }
         }
 

@@ -36,8 +36,11 @@ namespace _quateVel.Tests
         private readonly ManualResetEventSlim ended = new ManualResetEventSlim();
         private HttpClient http;
 
+        private static RunningApp last;
+
         public static RunningApp Start(IDictionary<string, object> settings = null, bool keepSettings = false)
         {
+            Assert.True(last == null || last.ended.IsSet, "the program of the previous test did not end");
             if (!keepSettings) Registry.CurrentUser.DeleteSubKeyTree(KeyPath, false);
             int port = FreePort();
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(KeyPath))
@@ -49,8 +52,9 @@ namespace _quateVel.Tests
             app.http = new HttpClient(new HttpClientHandler { CookieContainer = app.Cookies }) { Timeout = TimeSpan.FromSeconds(20) };
             uiWork.Add(() => { try { Program.Main(); } finally { app.ended.Set(); } });
             _ = uiThread.Value;
-            Form1 form = WaitFor(() => Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f.IsHandleCreated));
+            Form1 form = WaitFor(() => Application.OpenForms.OfType<Form1>().FirstOrDefault(f => f != last?.Form && f.IsHandleCreated));
             app.Form = form;
+            last = app;
             // Form1_Load runs once the window is shown; screenMenuItem is among the last things it sets.
             WaitFor(() => app.Ui(() => form.Visible && Get(form, "screenMenuItem") != null) ? form : null);
             return app;
@@ -64,7 +68,7 @@ namespace _quateVel.Tests
                 T value = null;
                 try { value = probe(); } catch (InvalidOperationException) { }
                 if (value != null) return value;
-                Assert.True(DateTime.UtcNow < deadline, "timed out");
+                Assert.True(DateTime.UtcNow < deadline, "timed out; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Name + (f.IsHandleCreated ? "" : " without handle"))));
                 Thread.Sleep(50);
             }
         }
@@ -90,12 +94,25 @@ namespace _quateVel.Tests
                 key.SetValue(name, value);
         }
 
-        /// <summary>Runs on the program's UI thread.</summary>
-        public T Ui<T>(Func<T> func) => (T)Form.Invoke(func);
+        /// <summary>
+        /// Runs on the program's UI thread; waits while the window handle is being recreated (a
+        /// change of ShowInTaskbar does that).
+        /// </summary>
+        public T Ui<T>(Func<T> func)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                try { return (T)Form.Invoke(func); }
+                catch (InvalidOperationException ex) when (ex.Message.Contains("handle") && !ended.IsSet && tries < 100) { Thread.Sleep(50); }
+            }
+        }
 
-        public void Ui(Action action) => Form.Invoke(action);
+        public void Ui(Action action) => Ui(() => { action(); return true; });
 
-        /// <summary>Waits a little while the UI thread keeps handling its messages and timers.</summary>
+        /// <summary>
+        /// Waits a little while the UI thread keeps handling its messages and timers, such as the
+        /// X server's answers to window moves.
+        /// </summary>
         public void Pump(int milliseconds)
         {
             Thread.Sleep(milliseconds);
@@ -173,10 +190,11 @@ namespace _quateVel.Tests
             http.Dispose();
             try
             {
-                if (!ended.IsSet && !Form.IsDisposed) Form.BeginInvoke((Action)(() => Application.Exit()));
+                if (!ended.IsSet && !Form.IsDisposed) Ui(() => Form.BeginInvoke((Action)(() => Application.Exit())));
             }
             catch (InvalidOperationException) { }
-            Assert.True(Exited(15), "the program did not end");
+            // Not asserted here, where it would hide the test's own failure; the next start checks it.
+            Exited(15);
         }
     }
 }
