@@ -6,19 +6,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static _quateVel.Tests.RunningApp;
 
 namespace _quateVel.Tests
 {
     /// <summary>The countdown, its menus, dragging, the tray, the tooltip and the full-screen poll.</summary>
     public class CountdownTests
     {
-        private static Dictionary<string, object> With(params object[] pairs)
-        {
-            var settings = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) settings[(string)pairs[i]] = pairs[i + 1];
-            return settings;
-        }
-
         private static int Remaining(RunningApp app) => app.Ui(() => app.Form.GetRemainingSeconds());
 
         private static bool Counting(RunningApp app) => app.Ui(() => app.Form.IsCountingDown());

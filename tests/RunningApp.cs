@@ -60,6 +60,14 @@ namespace _quateVel.Tests
             return app;
         }
 
+        /// <summary>Settings as name, value pairs.</summary>
+        public static Dictionary<string, object> With(params object[] pairs)
+        {
+            var settings = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) settings[(string)pairs[i]] = pairs[i + 1];
+            return settings;
+        }
+
         public static T WaitFor<T>(Func<T> probe, int seconds = 20) where T : class
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);

@@ -6,19 +6,13 @@ using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 using Xunit;
+using static _quateVel.Tests.RunningApp;
 
 namespace _quateVel.Tests
 {
     /// <summary>The settings window Form2, opened from the program's menus.</summary>
     public class SettingsTests
     {
-        private static Dictionary<string, object> With(params object[] pairs)
-        {
-            var settings = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) settings[(string)pairs[i]] = pairs[i + 1];
-            return settings;
-        }
-
         private static Form2 OpenSettings(RunningApp app)
         {
             app.Click("settingsMenuItem");

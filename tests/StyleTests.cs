@@ -7,19 +7,13 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
+using static _quateVel.Tests.RunningApp;
 
 namespace _quateVel.Tests
 {
     /// <summary>The countdown styles, the custom background image and the style picker.</summary>
     public class StyleTests
     {
-        private static Dictionary<string, object> With(params object[] pairs)
-        {
-            var settings = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) settings[(string)pairs[i]] = pairs[i + 1];
-            return settings;
-        }
-
         /// <summary>A looping 1×1 GIF with two frames of different colours, shown for 5 and 30 hundredths.</summary>
         private static string TwoFrameGif()
         {

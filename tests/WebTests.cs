@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 using Xunit;
+using static _quateVel.Tests.RunningApp;
 
 namespace _quateVel.Tests
 {
@@ -14,13 +15,6 @@ namespace _quateVel.Tests
     public class WebTests
     {
         private const string NoProgram = "未检测到正在运行的 PowerPoint 或 WPS 演示";
-
-        private static Dictionary<string, object> With(params object[] pairs)
-        {
-            var settings = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) settings[(string)pairs[i]] = pairs[i + 1];
-            return settings;
-        }
 
         /// <summary>What the COM interop hands out for a document: only FullName is read.</summary>
         public class Presentation
