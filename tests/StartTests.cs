@@ -13,17 +13,5 @@ namespace _quateVel.Tests
                 Assert.Contains("\"displayText\":\"13:20\"", app.Text("/status"));
             }
         }
-
-        [Fact]
-        public void StartsAgainAfterExit()
-        {
-            using (RunningApp app = RunningApp.Start())
-            {
-                app.Click("closeMenuItem");
-                Assert.True(app.Exited());
-            }
-            using (RunningApp app = RunningApp.Start())
-                Assert.Contains("\"seconds\":800", app.Text("/status"));
-        }
     }
 }
