@@ -299,18 +299,9 @@ namespace _quateVel
         {
             IntPtr hwnd = GetForegroundWindow();
             if (hwnd == IntPtr.Zero) return "";
-            uint pid;
-            GetWindowThreadProcessId(hwnd, out pid);
-            string processName = "";
-            try
-            {
-                using (Process p = Process.GetProcessById((int)pid))
-                    processName = p.ProcessName;
-            }
-            catch { }
             var title = new StringBuilder(512);
             GetWindowText(hwnd, title, title.Capacity);
-            string info = processName + " - " + title;
+            string info = GetWindowProcessName(hwnd) + " - " + title;
             string slideInfo = lastSlideInfo;
             return string.IsNullOrEmpty(slideInfo) ? info : info + "  页数：" + slideInfo;
         }
