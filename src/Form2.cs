@@ -72,7 +72,12 @@ namespace _quateVel
             BindSwitch(soundCheck, "Sound", false);
             LoadSoundFiles();
             BindSwitch(toolTipCheck, "ShowToolTip", true);
-            BindNumber(fontSizeBox, "FontSizeSlider", 16, size => FontSizeChanged?.Invoke(size));
+            BindNumber(fontSizeBox, "FontSizeSlider", 16, size =>
+            {
+                // The font dialog starts from what the overlay shows.
+                if (CurrentLabelFont != null) CurrentLabelFont = new Font(CurrentLabelFont.FontFamily, size, CurrentLabelFont.Style);
+                FontSizeChanged?.Invoke(size);
+            });
             BindNumber(paddingBox, "Padding", 16, value => PaddingValueChanged?.Invoke(value));
             opacityBar.Value = Math.Max(opacityBar.Minimum, Math.Min(opacityBar.Maximum, ReadValue("Opacity") is int o ? o : 250));
             opacityBar.ValueChanged += (s, e) =>
