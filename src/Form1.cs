@@ -117,6 +117,7 @@ namespace _quateVel
         private ToolStripMenuItem trayPauseItem;
         private ToolStripMenuItem trayLogItem;
         private bool shuttingDown;
+        private bool loaded;
 
         // 背景图排布模式
         private BackgroundImageMode backgroundImageMode = BackgroundImageMode.Fit;
@@ -282,6 +283,11 @@ namespace _quateVel
             InitializeComponent();
             DoubleBuffered = true;
             TopMost = true;
+            // Mono raises the first Load while it creates the handle, and a ShowInTaskbar change
+            // there leaves a second window behind: Mono takes the stored value before the handle.
+            if (Type.GetType("Mono.Runtime") != null)
+                using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\\quateVel"))
+                    ShowInTaskbar = key?.GetValue("ShowInTaskbar") is int inTaskbar && inTaskbar == 1;
             centerLabel.Visible = false;
             // StandardDoubleClick has to be on for the form to raise MouseDoubleClick, which
             // starts and pauses the count.
@@ -781,6 +787,9 @@ namespace _quateVel
 
         private void Form1_Load(object sender, EventArgs e)
         {
+            // Mono raises Load again when it recreates the handle (a ShowInTaskbar change); Windows once.
+            if (loaded) return;
+            loaded = true;
             // The saved location is restored before the registry configuration and switch states
             // are applied.
             LoadWindowLocation();

@@ -150,6 +150,8 @@ namespace _quateVel.Tests
                 Assert.Equal(0.5, app.F<double>("layerOpacity"));
                 Assert.Equal(40, app.Ui(() => app.Form.GetFontSize()));
                 Assert.Equal(4, app.Ui(() => app.Form.GetPaddingValue()));
+                // The font dialog starts from the new size.
+                Assert.Equal(40f, app.Ui(() => settings.CurrentLabelFont.Size));
                 app.Ui(() => settings.Close());
                 Assert.Equal(125, RunningApp.Setting("Opacity"));
                 Assert.Equal(40, RunningApp.Setting("FontSizeSlider"));
@@ -202,6 +204,9 @@ namespace _quateVel.Tests
                     Assert.Equal(on, app.F<bool>("captureMode"));
                     // In capture mode the window takes the style's rounded shape.
                     Assert.Equal(on, app.Ui(() => app.Form.Region != null));
+                    // The switch keeps the other settings and adds no second quick menus.
+                    Assert.Equal(app.Port, app.Ui(() => app.Form.GetWebServerPort()));
+                    Assert.Equal(11, app.Ui(() => app.F<ContextMenuStrip>("contextMenuStrip1").Items.Count));
                 }
             }
         }
