@@ -105,6 +105,12 @@ static int window_rect(Display *d, Window window, RECT *rect)
     return 1;
 }
 
+static int viewable(Display *d, Window window)
+{
+    XWindowAttributes attributes;
+    return XGetWindowAttributes(d, window, &attributes) && attributes.map_state == IsViewable;
+}
+
 static uint32_t window_pid(Display *d, Window window)
 {
     XResClientIdSpec spec = { window, XRES_CLIENT_ID_PID_MASK };
@@ -124,11 +130,10 @@ static BOOL bring_up(HANDLE hwnd, int activate)
     Display *d = begin();
     Window window = (Window)hwnd;
     BOOL was_visible = 0;
-    XWindowAttributes attributes;
     if (!d) return 0;
     if (window_pid(d, window) != (uint32_t)getpid())
     {
-        was_visible = XGetWindowAttributes(d, window, &attributes) && attributes.map_state == IsViewable;
+        was_visible = viewable(d, window);
         XMapRaised(d, window);
         if (activate)
         {
@@ -256,10 +261,9 @@ BOOL EnumWindows(ENUMPROC proc, intptr_t lparam)
 BOOL IsWindowVisible(HANDLE hwnd)
 {
     Display *d = begin();
-    XWindowAttributes attributes;
     BOOL visible;
     if (!d) return 0;
-    visible = XGetWindowAttributes(d, (Window)hwnd, &attributes) && attributes.map_state == IsViewable;
+    visible = viewable(d, (Window)hwnd);
     end();
     return visible;
 }
