@@ -262,8 +262,8 @@ namespace _quateVel
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\\quateVel");
             key.SetValue("PPTAuto", pptAutoEnabled ? 1 : 0);
             key.Close();
-            // The slide poll timer runs while either slide feature needs it.
-            if (pptAutoEnabled || showSlideInfoEnabled)
+            // The slide poll timer runs while any slide feature needs it.
+            if (pptAutoEnabled || showSlideInfoEnabled || pureSlideMode)
             {
                 pptTimer.Start();
             }
@@ -284,7 +284,7 @@ namespace _quateVel
             Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\\quateVel");
             key.SetValue("ShowSlideInfo", showSlideInfoEnabled ? 1 : 0);
             key.Close();
-            if (pptAutoEnabled || showSlideInfoEnabled)
+            if (pptAutoEnabled || showSlideInfoEnabled || pureSlideMode)
             {
                 pptTimer.Start();
             }

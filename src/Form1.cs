@@ -532,6 +532,7 @@ namespace _quateVel
                     };
                     var proc = Process.Start(psi);
                     proc.WaitForExit();
+                    proc.Dispose();
                 }
             }
             catch (Exception ex)
@@ -550,6 +551,7 @@ namespace _quateVel
                 var proc = Process.Start(psi);
                 var outText = proc.StandardOutput.ReadToEnd();
                 proc.WaitForExit();
+                proc.Dispose();
                 return outText.Contains(url);
             }
             catch { return false; }
@@ -570,12 +572,14 @@ namespace _quateVel
                 var procCheck = Process.Start(psiCheck);
                 var outText = procCheck.StandardOutput.ReadToEnd();
                 procCheck.WaitForExit();
+                procCheck.Dispose();
                 if (!outText.Contains(rule))
                 {
                     string addCmd = $"advfirewall firewall add rule name={rule} dir=in action=allow protocol=TCP localport={port}";
                     ProcessStartInfo psi = new ProcessStartInfo("netsh", addCmd) { Verb = "runas", CreateNoWindow = true, UseShellExecute = true };
                     var proc = Process.Start(psi);
                     proc.WaitForExit();
+                    proc.Dispose();
                 }
             }
             catch (Exception ex)

@@ -77,8 +77,8 @@ namespace _quateVel
         {
             // The 60x60 swatch shows the text colour in its top half and the background colour in
             // its bottom half. These sizes match the panel size set in InitializeComponent.
-            g.FillRectangle(new SolidBrush(pair.fore), new Rectangle(0, 0, 60, 30));
-            g.FillRectangle(new SolidBrush(pair.back), new Rectangle(0, 30, 60, 30));
+            using (SolidBrush fore = new SolidBrush(pair.fore)) g.FillRectangle(fore, new Rectangle(0, 0, 60, 30));
+            using (SolidBrush back = new SolidBrush(pair.back)) g.FillRectangle(back, new Rectangle(0, 30, 60, 30));
         }
 
         private void SaveColorToRegistry(Color fore, Color back)

@@ -247,7 +247,7 @@ namespace _quateVel
                 }
             }
             // 用户取消选择：仅当此前选过可用图片时才沿用该风格
-            return !string.IsNullOrEmpty(existingPath) && System.IO.File.Exists(existingPath);
+            return customImage != null && !string.IsNullOrEmpty(existingPath) && System.IO.File.Exists(existingPath);
         }
 
         /// <summary>

@@ -622,6 +622,7 @@ namespace _quateVel
             }
             catch
             {
+                try { context.Response.StatusCode = 500; } catch { }
                 try { context.Response.Close(); } catch { }
             }
         }

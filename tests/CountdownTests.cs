@@ -417,6 +417,11 @@ namespace _quateVel.Tests
             {
                 Assert.Equal("P--", Display(app));
                 Assert.True(app.Ui(() => app.F<Timer>("pptTimer").Enabled));
+                // Turning another slide feature on and off again leaves the poll running for this mode.
+                app.Ui(() => { app.Form.TogglePptAuto(); app.Form.TogglePptAuto(); });
+                Assert.True(app.Ui(() => app.F<Timer>("pptTimer").Enabled));
+                app.Ui(() => { app.Form.ToggleShowSlideInfo(); app.Form.ToggleShowSlideInfo(); });
+                Assert.True(app.Ui(() => app.F<Timer>("pptTimer").Enabled));
             }
         }
 
