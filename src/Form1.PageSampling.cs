@@ -10,35 +10,35 @@ namespace _quateVel
     {
         private string TryGetPptPresentationFullNameDynamic()
         {
-            object val = null;
-            object val2 = null;
-            object val3 = null;
-            object val4 = null;
+            object app = null;
+            object showWindows = null;
+            object showWindow = null;
+            object presentation = null;
             try
             {
                 try
                 {
                     // GetActiveObject throws when no instance is registered. That case ends in a
                     // null return.
-                    val = Marshal.GetActiveObject("PowerPoint.Application");
+                    app = Marshal.GetActiveObject("PowerPoint.Application");
                 }
                 catch
                 {
                 }
-                if (val == null)
+                if (app == null)
                 {
                     return null;
                 }
-                val2 = ((dynamic)val).SlideShowWindows;
-                if (val2 == null || (int)((dynamic)val2).Count < 1)
+                showWindows = ((dynamic)app).SlideShowWindows;
+                if (showWindows == null || (int)((dynamic)showWindows).Count < 1)
                 {
                     return null;
                 }
                 // COM collections are 1-based, so this is the first slide show window. Only that
                 // window is read.
-                val3 = ((dynamic)val2)[1];
-                val4 = ((dynamic)val3).Presentation;
-                return (string)((dynamic)val4).FullName;
+                showWindow = ((dynamic)showWindows)[1];
+                presentation = ((dynamic)showWindow).Presentation;
+                return (string)((dynamic)presentation).FullName;
             }
             catch
             {
@@ -48,40 +48,40 @@ namespace _quateVel
             {
                 // Objects are released in reverse order of acquisition. All four are passed even
                 // if the method returned before they were set.
-                ReleaseComObject(val4);
-                ReleaseComObject(val3);
-                ReleaseComObject(val2);
-                ReleaseComObject(val);
+                ReleaseComObject(presentation);
+                ReleaseComObject(showWindow);
+                ReleaseComObject(showWindows);
+                ReleaseComObject(app);
             }
         }
 
         private string TryGetWpsPresentationFullName(string progId)
         {
-            object val = null;
-            object val2 = null;
-            object val3 = null;
-            object val4 = null;
+            object app = null;
+            object showWindows = null;
+            object showWindow = null;
+            object presentation = null;
             try
             {
                 try
                 {
-                    val = Marshal.GetActiveObject(progId);
+                    app = Marshal.GetActiveObject(progId);
                 }
                 catch
                 {
                 }
-                if (val == null)
+                if (app == null)
                 {
                     return null;
                 }
-                val2 = ((dynamic)val).SlideShowWindows;
-                if (val2 == null || (int)((dynamic)val2).Count < 1)
+                showWindows = ((dynamic)app).SlideShowWindows;
+                if (showWindows == null || (int)((dynamic)showWindows).Count < 1)
                 {
                     return null;
                 }
-                val3 = ((dynamic)val2)[1];
-                val4 = ((dynamic)val3).Presentation;
-                return (string)((dynamic)val4).FullName;
+                showWindow = ((dynamic)showWindows)[1];
+                presentation = ((dynamic)showWindow).Presentation;
+                return (string)((dynamic)presentation).FullName;
             }
             catch
             {
@@ -89,10 +89,10 @@ namespace _quateVel
             }
             finally
             {
-                ReleaseComObject(val4);
-                ReleaseComObject(val3);
-                ReleaseComObject(val2);
-                ReleaseComObject(val);
+                ReleaseComObject(presentation);
+                ReleaseComObject(showWindow);
+                ReleaseComObject(showWindows);
+                ReleaseComObject(app);
             }
         }
 
@@ -110,7 +110,7 @@ namespace _quateVel
             pptStrongUnreliable = false;
         }
 
-        private string ReadPageInfoThrottled(nint fullscreenHwnd)
+        private string ReadPageInfoThrottled(IntPtr fullscreenHwnd)
         {
             DateTime utcNow = DateTime.UtcNow;
             // Backoff is checked first. While it runs, nothing is sampled and the one-second timer
@@ -156,7 +156,7 @@ namespace _quateVel
             return text;
         }
 
-        private string GetSlidePageInfo(nint fullscreenHwnd)
+        private string GetSlidePageInfo(IntPtr fullscreenHwnd)
         {
             // The flag is cleared here so that it reflects only the current attempt.
             comCallRejected = false;
@@ -170,11 +170,11 @@ namespace _quateVel
             return GetPptSlideInfoRobust(fullscreenHwnd);
         }
 
-        private string GetPptSlideInfoRobust(nint fullscreenHwnd)
+        private string GetPptSlideInfoRobust(IntPtr fullscreenHwnd)
         {
             // Once any fallback has succeeded, the strong path is skipped until
             // ResetComSampleState clears the flag.
-            string text = ((!pptStrongUnreliable) ? TryGetPptSlideInfoStrong() : null);
+            string text = !pptStrongUnreliable ? TryGetPptSlideInfoStrong() : null;
             if (text != null)
             {
                 return text;
@@ -204,7 +204,7 @@ namespace _quateVel
             return null;
         }
 
-        private string GetWpsSlideInfoRobust(nint fullscreenHwnd)
+        private string GetWpsSlideInfoRobust(IntPtr fullscreenHwnd)
         {
             // The KWPP ProgID is tried before WPP. The running object table is the last resort.
             string text = TryGetWpsSlideInfo("KWPP.Application");
@@ -222,7 +222,7 @@ namespace _quateVel
             return TryGetWpsSlideInfoFromRot(fullscreenHwnd);
         }
 
-        private static string GetWindowProcessName(nint hwnd)
+        private static string GetWindowProcessName(IntPtr hwnd)
         {
             if (hwnd == IntPtr.Zero)
             {
@@ -245,34 +245,34 @@ namespace _quateVel
 
         private string ReadPageFromSlideShowWindow(object ssWindow)
         {
-            object val = null;
-            object val2 = null;
-            object val3 = null;
+            object view = null;
+            object slide = null;
+            object presentation = null;
             try
             {
-                val = ((dynamic)ssWindow).View;
-                int num = 0;
+                view = ((dynamic)ssWindow).View;
+                int page = 0;
                 try
                 {
                     // CurrentShowPosition is used first. If it throws or gives zero, the index of
                     // the shown slide is used instead.
-                    num = (int)((dynamic)val).CurrentShowPosition;
+                    page = (int)((dynamic)view).CurrentShowPosition;
                 }
                 catch
                 {
                 }
-                if (num <= 0)
+                if (page <= 0)
                 {
                     try
                     {
-                        val2 = ((dynamic)val).Slide;
-                        num = (int)((dynamic)val2).SlideIndex;
+                        slide = ((dynamic)view).Slide;
+                        page = (int)((dynamic)slide).SlideIndex;
                     }
                     catch
                     {
                     }
                 }
-                if (num <= 0)
+                if (page <= 0)
                 {
                     return null;
                 }
@@ -283,15 +283,15 @@ namespace _quateVel
                 {
                     try
                     {
-                        val3 = ((dynamic)ssWindow).Presentation;
-                        cachedTotalSlides = (int)((dynamic)val3).Slides.Count;
+                        presentation = ((dynamic)ssWindow).Presentation;
+                        cachedTotalSlides = (int)((dynamic)presentation).Slides.Count;
                     }
                     catch
                     {
                     }
                 }
 
-                return cachedTotalSlides.HasValue ? $"{num}/{cachedTotalSlides}" : $"{num}";
+                return cachedTotalSlides.HasValue ? $"{page}/{cachedTotalSlides}" : $"{page}";
             }
             catch (Exception ex)
             {
@@ -304,13 +304,13 @@ namespace _quateVel
             }
             finally
             {
-                ReleaseComObject(val2);
-                ReleaseComObject(val3);
-                ReleaseComObject(val);
+                ReleaseComObject(slide);
+                ReleaseComObject(presentation);
+                ReleaseComObject(view);
             }
         }
 
-        private string TryGetSlideInfoByAccessible(nint hwnd)
+        private string TryGetSlideInfoByAccessible(IntPtr hwnd)
         {
             if (hwnd == IntPtr.Zero)
             {
@@ -343,7 +343,7 @@ namespace _quateVel
             }
         }
 
-        private string TryGetPptSlideInfoFromRot(nint fullscreenHwnd)
+        private string TryGetPptSlideInfoFromRot(IntPtr fullscreenHwnd)
         {
             List<object> runningComObjects = GetRunningComObjects("powerpoint.application");
             try
@@ -363,14 +363,14 @@ namespace _quateVel
             {
                 // Every object from the table is released, including after an early return with a
                 // result.
-                foreach (object item2 in runningComObjects)
+                foreach (object item in runningComObjects)
                 {
-                    ReleaseComObject(item2);
+                    ReleaseComObject(item);
                 }
             }
         }
 
-        private string TryGetWpsSlideInfoFromRot(nint fullscreenHwnd)
+        private string TryGetWpsSlideInfoFromRot(IntPtr fullscreenHwnd)
         {
             List<object> runningComObjects = GetRunningComObjects("wpp.application");
             // Both WPS ProgIDs are gathered into one list, so a single finally releases them all.
@@ -390,9 +390,9 @@ namespace _quateVel
             }
             finally
             {
-                foreach (object item2 in runningComObjects)
+                foreach (object item in runningComObjects)
                 {
-                    ReleaseComObject(item2);
+                    ReleaseComObject(item);
                 }
             }
         }
