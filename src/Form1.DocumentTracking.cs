@@ -94,9 +94,9 @@ namespace _quateVel
                                 preOut = w.Presentation;
                                 extra += " 总页数=" + (int)((dynamic)preOut).Slides.Count;
                             }
-                            catch (Exception cntEx2)
+                            catch (Exception countEx)
                             {
-                                extra += " 取总页数失败=" + DescribeComError(cntEx2);
+                                extra += " 取总页数失败=" + DescribeComError(countEx);
                             }
                         }
                         finally

@@ -39,7 +39,7 @@ namespace _quateVel
                 string err = null;
                 var t = new System.Threading.Thread(() =>
                 {
-                    object app = null, activePresentation = null, slideShowWindow = null, slideShowView = null, slides = null, slide = null;
+                    object app = null, activePresentation = null, slideShowWindows = null, slideShowWindow = null, slides = null, slide = null;
                     try
                     {
                         // PowerPoint is tried first, then the two WPS ProgIDs. A failed lookup
@@ -64,38 +64,38 @@ namespace _quateVel
                             // The presentation of a running slide show is preferred over
                             // ActivePresentation, so the preview matches what is on screen rather
                             // than the document being edited.
-                            slideShowWindow = (object)pptApp.SlideShowWindows;
-                            if (slideShowWindow != null)
+                            slideShowWindows = pptApp.SlideShowWindows;
+                            if (slideShowWindows != null)
                             {
-                                int swCount = (int)((dynamic)slideShowWindow).Count;
+                                int swCount = (int)((dynamic)slideShowWindows).Count;
                                 if (swCount > 0)
                                 {
-                                    slideShowView = ((dynamic)slideShowWindow)[1];
-                                    activePresentation = (object)((dynamic)slideShowView).Presentation;
+                                    slideShowWindow = ((dynamic)slideShowWindows)[1];
+                                    activePresentation = ((dynamic)slideShowWindow).Presentation;
                                 }
                             }
                         }
                         catch { }
-                        finally { ReleaseComObject(slideShowView); ReleaseComObject(slideShowWindow); }
+                        finally { ReleaseComObject(slideShowWindow); ReleaseComObject(slideShowWindows); }
                         if (activePresentation == null)
                         {
-                            try { activePresentation = (object)pptApp.ActivePresentation; } catch { }
+                            try { activePresentation = pptApp.ActivePresentation; } catch { }
                         }
                         if (activePresentation == null)
                         {
                             err = "未找到正在放映的演示文稿";
                             return;
                         }
-                        slides = (object)((dynamic)activePresentation).Slides;
+                        slides = ((dynamic)activePresentation).Slides;
                         int count = (int)((dynamic)slides).Count;
                         if (page > count)
                         {
                             err = "页码超出范围";
                             return;
                         }
-                        string previewSessionDir = BuildPreviewSessionId((dynamic)activePresentation, count);
+                        string session = BuildPreviewSessionId(activePresentation, count);
                         string baseDir = System.IO.Path.Combine(Forms.Application.StartupPath, "preview");
-                        string dir = System.IO.Path.Combine(baseDir, previewSessionDir);
+                        string dir = System.IO.Path.Combine(baseDir, session);
                         System.IO.Directory.CreateDirectory(dir);
                         TouchPreviewCache(baseDir, dir);
                         string finalPath = System.IO.Path.Combine(dir, page + ".png");
@@ -110,7 +110,7 @@ namespace _quateVel
 
                             try
                             {
-                                slide = (object)((dynamic)slides)[page];
+                                slide = ((dynamic)slides)[page];
                                 ((dynamic)slide).Export(tempPath, "PNG", width, height);
                                 if (System.IO.File.Exists(tempPath))
                                     System.IO.File.Move(tempPath, finalPath);

@@ -42,7 +42,7 @@ namespace _quateVel
                 }
                 if (app == null) { if (onError != null) onError("未检测到正在运行的 PowerPoint 或 WPS 演示"); return; }
 
-                int slideShow = 0;
+                int shownSlide = 0;
                 try
                 {
                     sw = app.SlideShowWindows;
@@ -53,11 +53,11 @@ namespace _quateVel
                         pres = showWin.Presentation;
                         vw = showWin.View;
                         sl = vw.Slide;
-                        slideShow = (int)sl.SlideIndex;
+                        shownSlide = (int)sl.SlideIndex;
                     }
                 }
                 catch { }
-                // This also covers a show whose state could not be read. In that case slideShow
+                // This also covers a show whose state could not be read. In that case shownSlide
                 // stays 0 and export starts at page 1.
                 if (pres == null)
                 {
@@ -71,9 +71,9 @@ namespace _quateVel
                 if (total < 1) { if (onError != null) onError("演示文稿没有页面"); return; }
 
                 // Page to export first: the slide being presented, otherwise the first one.
-                bool hasShow = slideShow > 0;
+                bool hasShow = shownSlide > 0;
                 // Clamp into 1..total. For example, 0 becomes 1, and 12 with total 10 becomes 10.
-                int cur = slideShow;
+                int cur = shownSlide;
                 if (cur < 1) cur = 1;
                 if (cur > total) cur = total;
 
