@@ -207,8 +207,8 @@ namespace _quateVel
                     rkP?.Close();
 
                     // 放映中的应用状态（每次轮询都返回）
-                    string presName = _form1.GetForegroundAppInfo();
-                    bool ssActive = _form1.IsSlideShowPresenting();
+                    string foregroundInfo = _form1.GetForegroundAppInfo();
+                    bool slideShowActive = _form1.IsSlideShowPresenting();
 
                     // 演示程序列表
                     var appList = _form1.GetPresentationApps();
@@ -242,7 +242,7 @@ namespace _quateVel
                     }
                     catch { }
 
-                    string json = $"{{\"state\":\"{EscapeJson(state)}\",\"seconds\":{seconds},\"totalSeconds\":{totalSeconds},\"minutes\":{minutes},\"isRunning\":{(isRunning ? "true" : "false")},\"showTimer\":{(showTimer ? "true" : "false")},\"flash3\":{(flash3 ? "true" : "false")},\"pptAuto\":{(pptAuto ? "true" : "false")},\"showSlideInfo\":{(showSlideInfo ? "true" : "false")},\"sound\":{(sound ? "true" : "false")},\"opacity\":{opacity},\"fontSize\":{fontSize},\"allowNegative\":{(allowNegative ? "true" : "false")},\"pureSlide\":{(pureSlide ? "true" : "false")},\"slideInfo\":\"{EscapeJson(slideInfo)}\",\"displayText\":\"{EscapeJson(displayText)}\",\"displayForeColor\":{displayFore},\"displayBackColor\":{displayBack},\"displayFontFamily\":\"{EscapeJson(displayFontFamily)}\",\"displayFontSize\":{displayFontSize},\"displayFontStyle\":{displayFontStyle},\"displayStyle\":{displayStyleKind},\"displayPadding\":{displayPadding},\"displayWidth\":{displayWidth},\"displayHeight\":{displayHeight},\"setTime\":{setTime},\"startPauseReset\":{startPauseReset},\"permWindow\":{permWindow},\"permAppearance\":{permAppearance},\"permFlashSound\":{permFlashSound},\"permSettings\":{permSettings},\"permPresentation\":{permPresentation},\"permDocPreview\":{permDocPreview},\"presentationApp\":\"{EscapeJson(installedApps)}\",\"slideShowActive\":{(ssActive ? "true" : "false")},\"presentationApps\":{apps.ToString()},\"foregroundInfo\":\"{EscapeJson(presName)}\",\"screenCount\":{screenCount},\"screenIndex\":{screenIndex}}}";
+                    string json = $"{{\"state\":\"{EscapeJson(state)}\",\"seconds\":{seconds},\"totalSeconds\":{totalSeconds},\"minutes\":{minutes},\"isRunning\":{(isRunning ? "true" : "false")},\"showTimer\":{(showTimer ? "true" : "false")},\"flash3\":{(flash3 ? "true" : "false")},\"pptAuto\":{(pptAuto ? "true" : "false")},\"showSlideInfo\":{(showSlideInfo ? "true" : "false")},\"sound\":{(sound ? "true" : "false")},\"opacity\":{opacity},\"fontSize\":{fontSize},\"allowNegative\":{(allowNegative ? "true" : "false")},\"pureSlide\":{(pureSlide ? "true" : "false")},\"slideInfo\":\"{EscapeJson(slideInfo)}\",\"displayText\":\"{EscapeJson(displayText)}\",\"displayForeColor\":{displayFore},\"displayBackColor\":{displayBack},\"displayFontFamily\":\"{EscapeJson(displayFontFamily)}\",\"displayFontSize\":{displayFontSize},\"displayFontStyle\":{displayFontStyle},\"displayStyle\":{displayStyleKind},\"displayPadding\":{displayPadding},\"displayWidth\":{displayWidth},\"displayHeight\":{displayHeight},\"setTime\":{setTime},\"startPauseReset\":{startPauseReset},\"permWindow\":{permWindow},\"permAppearance\":{permAppearance},\"permFlashSound\":{permFlashSound},\"permSettings\":{permSettings},\"permPresentation\":{permPresentation},\"permDocPreview\":{permDocPreview},\"presentationApp\":\"{EscapeJson(installedApps)}\",\"slideShowActive\":{(slideShowActive ? "true" : "false")},\"presentationApps\":{apps.ToString()},\"foregroundInfo\":\"{EscapeJson(foregroundInfo)}\",\"screenCount\":{screenCount},\"screenIndex\":{screenIndex}}}";
                     byte[] buf = Encoding.UTF8.GetBytes(json);
                     context.Response.ContentType = "application/json; charset=utf-8";
                     context.Response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
@@ -344,9 +344,9 @@ namespace _quateVel
                     }
                     else if (path == "/setopacity")
                     {
-                        int val;
-                        if (permApp && int.TryParse(body, out val))
-                            _form1.Invoke((Action)(() => _form1.SetOpacity(val)));
+                        int opacity;
+                        if (permApp && int.TryParse(body, out opacity))
+                            _form1.Invoke((Action)(() => _form1.SetOpacity(opacity)));
                     }
                     else if (path == "/setshowtimer")
                     {
@@ -402,18 +402,18 @@ namespace _quateVel
                         // 演示控制：直接在请求线程执行并返回结果
                         string cmd = path == "/nextslide" ? "next" : path == "/prevslide" ? "prev"
                             : path == "/gotoslide" ? "goto" : "end";
-                        int gPage = 0;
-                        if (cmd == "goto") int.TryParse(body, out gPage);
+                        int page = 0;
+                        if (cmd == "goto") int.TryParse(body, out page);
                         string err = permPres ? null : "放映控制已禁用";
                         bool ok = false;
-                        if (permPres) ok = _form1.SlideShowControl(cmd, gPage, out err);
-                        string gJson = "{\"ok\":" + (ok ? "true" : "false") + ",\"error\":\"" + EscapeJson(err) + "\"}";
-                        byte[] gBuf = Encoding.UTF8.GetBytes(gJson);
+                        if (permPres) ok = _form1.SlideShowControl(cmd, page, out err);
+                        string json = "{\"ok\":" + (ok ? "true" : "false") + ",\"error\":\"" + EscapeJson(err) + "\"}";
+                        byte[] buf = Encoding.UTF8.GetBytes(json);
                         context.Response.StatusCode = 200;
                         context.Response.ContentType = "application/json; charset=utf-8";
                         context.Response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
-                        context.Response.ContentLength64 = gBuf.Length;
-                        context.Response.OutputStream.Write(gBuf, 0, gBuf.Length);
+                        context.Response.ContentLength64 = buf.Length;
+                        context.Response.OutputStream.Write(buf, 0, buf.Length);
                         context.Response.Close();
                         return;
                     }
@@ -462,19 +462,19 @@ namespace _quateVel
                         context.Response.Close();
                         return;
                     }
-                    int gCur = _form1.GetCurrentSlideIndex();
-                    int gTotal = 0;
-                    string gInfo = _form1.GetLastSlideInfo();
-                    if (!string.IsNullOrEmpty(gInfo))
+                    int current = _form1.GetCurrentSlideIndex();
+                    int total = 0;
+                    string slideInfo = _form1.GetLastSlideInfo();
+                    if (!string.IsNullOrEmpty(slideInfo))
                     {
-                        string[] gp = gInfo.Split('/');
-                        if (gp.Length == 2) int.TryParse(gp[1], out gTotal);
+                        string[] parts = slideInfo.Split('/');
+                        if (parts.Length == 2) int.TryParse(parts[1], out total);
                     }
-                    int gMode = _form1.GetPresenterMode();
-                    int gPodMode = _form1.GetPodiumMode();
-                    string json = gCur > 0
-                        ? $"{{\"ok\":true,\"current\":{gCur},\"total\":{gTotal},\"presenterMode\":{gMode},\"podiumMode\":{gPodMode}}}"
-                        : $"{{\"ok\":false,\"total\":{gTotal},\"presenterMode\":{gMode},\"podiumMode\":{gPodMode}}}";
+                    int presenterMode = _form1.GetPresenterMode();
+                    int podiumMode = _form1.GetPodiumMode();
+                    string json = current > 0
+                        ? $"{{\"ok\":true,\"current\":{current},\"total\":{total},\"presenterMode\":{presenterMode},\"podiumMode\":{podiumMode}}}"
+                        : $"{{\"ok\":false,\"total\":{total},\"presenterMode\":{presenterMode},\"podiumMode\":{podiumMode}}}";
                     byte[] buf = Encoding.UTF8.GetBytes(json);
                     context.Response.ContentType = "application/json; charset=utf-8";
                     context.Response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
@@ -491,48 +491,48 @@ namespace _quateVel
                         context.Response.Close();
                         return;
                     }
-                    string gSlideKey = path.Substring("/presenterslide/".Length);
-                    gSlideKey = gSlideKey.EndsWith(".png", StringComparison.OrdinalIgnoreCase)
-                        ? gSlideKey.Substring(0, gSlideKey.Length - 4) : "";
-                    int gPagen = 0;
-                    bool gSlideOk = IsDigits(gSlideKey) && int.TryParse(gSlideKey, out gPagen) && gPagen > 0;
-                    string gfile = null;
-                    string gerr = "参数错误";
-                    if (gSlideOk)
-                        gfile = _form1.ExportPresenterSlide(gPagen, out gerr);
-                    if (gfile == null)
+                    string slideKey = path.Substring("/presenterslide/".Length);
+                    slideKey = slideKey.EndsWith(".png", StringComparison.OrdinalIgnoreCase)
+                        ? slideKey.Substring(0, slideKey.Length - 4) : "";
+                    int page = 0;
+                    bool pageOk = IsDigits(slideKey) && int.TryParse(slideKey, out page) && page > 0;
+                    string file = null;
+                    string error = "参数错误";
+                    if (pageOk)
+                        file = _form1.ExportPresenterSlide(page, out error);
+                    if (file == null)
                     {
-                        byte[] gEbErr = Encoding.UTF8.GetBytes(gerr ?? "导出失败");
+                        byte[] errorBytes = Encoding.UTF8.GetBytes(error ?? "导出失败");
                         context.Response.StatusCode = 500;
                         context.Response.ContentType = "text/plain; charset=utf-8";
-                        context.Response.ContentLength64 = gEbErr.Length;
-                        context.Response.OutputStream.Write(gEbErr, 0, gEbErr.Length);
+                        context.Response.ContentLength64 = errorBytes.Length;
+                        context.Response.OutputStream.Write(errorBytes, 0, errorBytes.Length);
                         context.Response.Close();
                         return;
                     }
-                    byte[] gPng = File.ReadAllBytes(gfile);
+                    byte[] png = File.ReadAllBytes(file);
                     context.Response.ContentType = "image/png";
                     context.Response.AddHeader("Cache-Control", "no-store");
-                    context.Response.ContentLength64 = gPng.Length;
-                    context.Response.OutputStream.Write(gPng, 0, gPng.Length);
+                    context.Response.ContentLength64 = png.Length;
+                    context.Response.OutputStream.Write(png, 0, png.Length);
                     context.Response.Close();
                 }
                 else if (context.Request.HttpMethod == "GET" && path.StartsWith("/previewfile/"))
                 {
                     // 放映预览图：按会话目录与页号文件名取图
-                    string[] gpf = path.Substring("/previewfile/".Length).Split('/');
-                    bool gpfSafe = gpf.Length == 2 && IsHexId(gpf[0]);
-                    string gpfName = gpfSafe ? Path.GetFileName(gpf[1]) : "";
-                    string gpfPath = gpfSafe && gpfName.EndsWith(".png", StringComparison.OrdinalIgnoreCase) && IsDigits(Path.GetFileNameWithoutExtension(gpfName))
-                        ? Path.Combine(Application.StartupPath, @"preview\" + gpf[0], gpfName)
+                    string[] parts = path.Substring("/previewfile/".Length).Split('/');
+                    bool safe = parts.Length == 2 && IsHexId(parts[0]);
+                    string fileName = safe ? Path.GetFileName(parts[1]) : "";
+                    string filePath = safe && fileName.EndsWith(".png", StringComparison.OrdinalIgnoreCase) && IsDigits(Path.GetFileNameWithoutExtension(fileName))
+                        ? Path.Combine(Application.StartupPath, @"preview\" + parts[0], fileName)
                         : null;
-                    if (gpfPath == null || !File.Exists(gpfPath))
+                    if (filePath == null || !File.Exists(filePath))
                     {
                         context.Response.StatusCode = 404;
                         context.Response.Close();
                         return;
                     }
-                    byte[] pngBytes = File.ReadAllBytes(gpfPath);
+                    byte[] pngBytes = File.ReadAllBytes(filePath);
                     context.Response.ContentType = "image/png";
                     context.Response.AddHeader("Cache-Control", "max-age=3600");
                     context.Response.ContentLength64 = pngBytes.Length;
@@ -548,30 +548,30 @@ namespace _quateVel
                         context.Response.Close();
                         return;
                     }
-                    string[] gph = path.Substring("/previewhd/".Length).Split('/');
-                    bool gphSafe = gph.Length == 2 && IsHexId(gph[0]);
-                    string gphName = gphSafe ? Path.GetFileNameWithoutExtension(gph[1]) : "";
-                    bool gphOk = gphSafe && gph[1].EndsWith(".png", StringComparison.OrdinalIgnoreCase) && IsDigits(gphName);
-                    int gpg = gphOk ? int.Parse(gphName) : 0;
-                    string gfile = null;
-                    string gerr = "参数错误";
-                    if (gphOk)
-                        gfile = _form1.ExportHighResSlide(gph[0], gpg, out gerr);
-                    if (gfile == null)
+                    string[] parts = path.Substring("/previewhd/".Length).Split('/');
+                    bool safe = parts.Length == 2 && IsHexId(parts[0]);
+                    string pageName = safe ? Path.GetFileNameWithoutExtension(parts[1]) : "";
+                    bool pageOk = safe && parts[1].EndsWith(".png", StringComparison.OrdinalIgnoreCase) && IsDigits(pageName);
+                    int page = pageOk ? int.Parse(pageName) : 0;
+                    string file = null;
+                    string error = "参数错误";
+                    if (pageOk)
+                        file = _form1.ExportHighResSlide(parts[0], page, out error);
+                    if (file == null)
                     {
-                        byte[] gEb = Encoding.UTF8.GetBytes(gerr ?? "导出失败");
+                        byte[] errorBytes = Encoding.UTF8.GetBytes(error ?? "导出失败");
                         context.Response.StatusCode = 500;
                         context.Response.ContentType = "text/plain; charset=utf-8";
-                        context.Response.ContentLength64 = gEb.Length;
-                        context.Response.OutputStream.Write(gEb, 0, gEb.Length);
+                        context.Response.ContentLength64 = errorBytes.Length;
+                        context.Response.OutputStream.Write(errorBytes, 0, errorBytes.Length);
                         context.Response.Close();
                         return;
                     }
-                    byte[] gPng = File.ReadAllBytes(gfile);
+                    byte[] png = File.ReadAllBytes(file);
                     context.Response.ContentType = "image/png";
                     context.Response.AddHeader("Cache-Control", "no-store");
-                    context.Response.ContentLength64 = gPng.Length;
-                    context.Response.OutputStream.Write(gPng, 0, gPng.Length);
+                    context.Response.ContentLength64 = png.Length;
+                    context.Response.OutputStream.Write(png, 0, png.Length);
                     context.Response.Close();
                 }
                 else if (context.Request.HttpMethod == "GET" && path == "/bootstrap.min.css")
