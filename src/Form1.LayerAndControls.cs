@@ -546,7 +546,6 @@ namespace _quateVel
 
         private void BringSlideShowToFront(object app)
         {
-            const int SW_RESTORE = 9;
             IntPtr hwnd = GetSlideShowWindowHandle(app);
             // After Run() the slide show window can take a moment to appear, so the handle is
             // polled up to 20 times at 50 ms, about one second in all.

@@ -169,7 +169,7 @@ namespace _quateVel
             settings.FontSizeChanged += size =>
             {
                 originalFontSize = size;
-                centerLabel.Font = new Font(centerLabel.Font.FontFamily, (float)size, centerLabel.Font.Style);
+                centerLabel.Font = new Font(centerLabel.Font.FontFamily, size, centerLabel.Font.Style);
                 AutoSizeForm();
                 RedrawLayered();
             };
@@ -273,7 +273,7 @@ namespace _quateVel
                 if (fontSizeSlider != null)
                 {
                     int sliderSize = (int)fontSizeSlider;
-                    centerLabel.Font = new Font(centerLabel.Font.FontFamily, (float)sliderSize, centerLabel.Font.Style);
+                    centerLabel.Font = new Font(centerLabel.Font.FontFamily, sliderSize, centerLabel.Font.Style);
                     originalFontSize = sliderSize;
                 }
                 // Padding is clamped to 0..20 and defaults to 16 when absent.
@@ -679,7 +679,7 @@ namespace _quateVel
         /// <summary>窗口是否盖住所在显示器（允许 5 像素误差）。</summary>
         private static bool IsWindowCoveringMonitor(IntPtr hWnd)
         {
-            IntPtr monitor = MonitorFromWindow(hWnd, 2u);
+            IntPtr monitor = MonitorFromWindow(hWnd, MONITOR_DEFAULTTONEAREST);
             if (monitor == IntPtr.Zero)
             {
                 return false;
@@ -917,7 +917,7 @@ namespace _quateVel
                     {
                         // Each screen's DPI comes from the monitor at its top-left corner. Only
                         // the X value is written, and only when the call returns 0.
-                        IntPtr monitor = MonitorFromPoint(new POINT { X = screen.Bounds.Left, Y = screen.Bounds.Top }, 2u);
+                        IntPtr monitor = MonitorFromPoint(new POINT { X = screen.Bounds.Left, Y = screen.Bounds.Top }, MONITOR_DEFAULTTONEAREST);
                         uint dpiX = 0u;
                         uint dpiY = 0u;
                         if (GetDpiForMonitor(monitor, 0, out dpiX, out dpiY) == 0)
@@ -1002,7 +1002,7 @@ namespace _quateVel
             GetWindowRect(hwnd, out rect);
 
             string monitorText = "显示器=?";
-            IntPtr monitor = MonitorFromWindow(hwnd, 2u);
+            IntPtr monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
             if (monitor != IntPtr.Zero)
             {
                 MONITORINFO info = new MONITORINFO { cbSize = Marshal.SizeOf(typeof(MONITORINFO)) };

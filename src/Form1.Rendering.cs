@@ -173,7 +173,7 @@ namespace _quateVel
             // a fresh probe.
             if (object.ReferenceEquals(this.measureFontCache, font)) return this.widestDigitCache;
             // The probe is at least 16 px square, or the font height plus 8.
-            int size = Math.Max(16, (int)Math.Ceiling((double)font.GetHeight()) + 8);
+            int size = Math.Max(16, (int)Math.Ceiling(font.GetHeight()) + 8);
             int maxW = -1;
             // '8' is kept if no digit leaves any ink.
             char widest = '8';

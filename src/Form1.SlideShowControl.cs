@@ -38,11 +38,11 @@ namespace _quateVel
         static IntPtr FindSlideShowWindow()
         {
             var pids = new HashSet<uint>();
-            foreach (var absent in new[] { "powerpnt", "wpp", "wps" })
+            foreach (var name in new[] { "powerpnt", "wpp", "wps" })
             {
                 try
                 {
-                    foreach (var p in Process.GetProcessesByName(absent))
+                    foreach (var p in Process.GetProcessesByName(name))
                         using (p)
                         {
                             // Reading Id can throw if the process has already exited. That process
