@@ -902,12 +902,12 @@ namespace _quateVel
                 catch { }
                 detectLogWriter.WriteLine("DPI感知：" + dpiAwareness);
 
-                detectLogWriter.WriteLine(string.Concat(
-                    "开关：全屏自动计时=", (pptAutoEnabled ? 1 : 0).ToString(),
-                    " 显示页数=", (showSlideInfoEnabled ? 1 : 0).ToString(),
-                    " 智能计时=", (smartPptTiming ? 1 : 0).ToString(),
-                    " 纯页数模式=", (pureSlideMode ? 1 : 0).ToString(),
-                    " 手动优先=", (manualOverride ? 1 : 0).ToString()));
+                detectLogWriter.WriteLine(
+                    "开关：全屏自动计时=" + (pptAutoEnabled ? 1 : 0)
+                    + " 显示页数=" + (showSlideInfoEnabled ? 1 : 0)
+                    + " 智能计时=" + (smartPptTiming ? 1 : 0)
+                    + " 纯页数模式=" + (pureSlideMode ? 1 : 0)
+                    + " 手动优先=" + (manualOverride ? 1 : 0));
                 detectLogWriter.WriteLine("虚拟屏幕：" + SystemInformation.VirtualScreen.ToString());
 
                 foreach (Screen screen in Screen.AllScreens)
@@ -918,9 +918,7 @@ namespace _quateVel
                         // Each screen's DPI comes from the monitor at its top-left corner. Only
                         // the X value is written, and only when the call returns 0.
                         IntPtr monitor = MonitorFromPoint(new POINT { X = screen.Bounds.Left, Y = screen.Bounds.Top }, MONITOR_DEFAULTTONEAREST);
-                        uint dpiX = 0u;
-                        uint dpiY = 0u;
-                        if (GetDpiForMonitor(monitor, 0, out dpiX, out dpiY) == 0)
+                        if (GetDpiForMonitor(monitor, 0, out uint dpiX, out uint dpiY) == 0)
                         {
                             dpiText = " dpi=" + dpiX.ToString();
                         }

@@ -75,7 +75,7 @@ namespace _quateVel
             // the failure can be told apart from "no slideshow".
             COMException ce = ex as COMException;
             return ce != null
-                && (ce.HResult == unchecked((int)0x80010001)   // RPC_E_CALL_REJECTED（这里的原始错误）
+                && (ce.HResult == unchecked((int)0x80010001)   // RPC_E_CALL_REJECTED
                     || ce.HResult == unchecked((int)0x8001010A)); // RPC_E_SERVERCALL_RETRYLATER
         }
 
